@@ -16,7 +16,7 @@ namespace pipeline
         public int retval = new int();
         static void Main(string[] args)
         {
-            string domain = "forms-server.example";
+            string domain = args.Length > 0 ? args[0] : "forms-server.example";
 
             WebClient client = new WebClient();
 
@@ -83,11 +83,11 @@ namespace pipeline
                                 if (pkcs7.Verify() && !pkcs7.IsRevocationValid())
                                 {
                                     s = client.DownloadString(@"http://" + domain + @"/pip/type-check.php?type=" + name + @"&name=" + pkcs7.SignName);
-                                }
                                 if (s.Substring(0, 4).CompareTo(@"TRUE") == 0)
                                 {
                                     revision++;
                                     Console.WriteLine(@"Valid");
+                                }
                                 }
 
                             }
