@@ -55,7 +55,7 @@ namespace pipeline
                     {
                         string srn = client.DownloadString(string.Format(@"http://" + domain + @"/pip/data-in.php?filename={0}&slno={1}", target, words[1]));
 
-                        PdfStamper ps = new PdfStamper(read_data, new FileStream(target, FileMode.OpenOrCreate));
+                        PdfStamper ps = new PdfStamper(read_data, new FileStream(target, FileMode.Create));
                         ps.AcroFields.SetField(entry.Key, srn);
                         Console.WriteLine(@"SRN");
                         ps.FormFlattening = false;
@@ -100,8 +100,8 @@ namespace pipeline
                         if (int.Parse(retval) < revision)
                         {    retval = client.DownloadString(@"http://" + domain + @"/pip/revi.php?srn=" + af.GetField(@"SRN") + @"&rev=" + revision.ToString());
                         read_data.Close();
-                        File.Delete("/var/www/forms-server.example/SRR/"+af.GetField(@"SRN")+".pdf");
-                        File.Move(source,@"/var/www/forms-server.example/SRR/"+af.GetField(@"SRN")+".pdf");
+                        File.Delete("/var/www/forms-server.example/SRR/"+Path.GetFileName(af.GetField(@"SRN"))+".pdf");
+                        File.Move(source,@"/var/www/forms-server.example/SRR/"+Path.GetFileName(af.GetField(@"SRN"))+".pdf");
                         retval = client.DownloadString(string.Format(@"http://" + domain + @"/pip/data-in.php?filename={0}&slno={1}&srn={2}", target, words[1], af.GetField(@"SRN")));
 
                         Console.WriteLine("/var/www/forms-server.example/SRR/" + af.GetField(@"SRN") + ".pdf");
@@ -111,6 +111,7 @@ namespace pipeline
                     }
 
                 }
+                read_data.Close();
                 Console.Beep(200, 1000);
             }
         }

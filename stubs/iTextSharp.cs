@@ -11,7 +11,7 @@ namespace iTextSharp.text.log
     public class LoggerFactory
     {
         public static LoggerFactory GetInstance() => new LoggerFactory();
-        public void SetLogger(SysoLogger logger) { } // the package logs nothing
+        public void SetLogger(SysoLogger logger) { }
     }
 }
 
