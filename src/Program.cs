@@ -33,9 +33,8 @@ namespace pipeline
 
                 string path = @"/var/www/forms-server.example/uploads/";
 
-                string toBelogged = s;
                 string[] words;
-                words = toBelogged.Split(',');
+                words = s.Split(',');
                 for (int i = 0; i < words.Length; i++)
                 {
                     words[i]=words[i].Trim();
